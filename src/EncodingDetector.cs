@@ -41,8 +41,10 @@ namespace grx
             if (bomSize > 2 && bom[0] == 0xEF && bom[1] == 0xBB && bom[2] == 0xBF)
                 return new UTF8Encoding(true);
 
-            // FF FE is also how a little-endian UTF-32 mark starts, so such a file is reported as
-            // little-endian UTF-16.
+            // FF FE is also how a little-endian UTF-32 mark starts, so that mark is tested first.
+            if (bomSize > 3 && bom[0] == 0xFF && bom[1] == 0xFE && bom[2] == 0x00 && bom[3] == 0x00)
+                return new UTF32Encoding(false, true);
+
             if (bom[0] == 0xFF && bom[1] == 0xFE)
                 return new UnicodeEncoding(false, true);
 
@@ -60,10 +62,10 @@ namespace grx
             Encoding result = DetectXmlEncoding(text);
             if (result == null)
                 result = DetectHtmlEncoding(text);
-            // A declared UTF-8 becomes UTF-8 with a mark, so the rewritten file gains a byte order
-            // mark.
+            // A declared UTF-8 becomes UTF-8 without a mark, so the rewritten file gains no byte
+            // order mark.
             if (result != null && result.CodePage == 65001)
-                result = new UTF8Encoding(true);
+                result = new UTF8Encoding(false);
             return result;
         }
 
@@ -98,9 +100,9 @@ namespace grx
             if (string.IsNullOrEmpty(text))
                 return null;
 
-            // The charset value runs up to the next quote, so a bare attribute followed by '>'
-            // takes in the rest of the tag.
-            Regex regex = new Regex(@"<meta [^<]*?charset=([^""']+)");
+            // The charset value runs up to the next quote, space or '>', so a bare attribute ends
+            // with its value.
+            Regex regex = new Regex(@"<meta [^<]*?charset=([^""'\s>]+)");
             Match match = regex.Match(text.Substring(0, text.Length > 1000 ? 1000 : text.Length));
             try
             {
