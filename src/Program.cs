@@ -89,9 +89,8 @@ namespace grx
             else
             {
                 DirectoryInfo di;
-                // The folder comes from the wildcard only when it holds a backslash; otherwise the
-                // wildcard is matched in the current folder.
-                if (input.Contains(@"\"))
+                // A wildcard with no folder part is matched in the current folder.
+                if (!string.IsNullOrEmpty(Path.GetDirectoryName(input)))
                     di = new DirectoryInfo(Path.GetDirectoryName(input));
                 else
                     di = new DirectoryInfo(Environment.CurrentDirectory);
@@ -154,6 +153,12 @@ namespace grx
                     // A single '*' right after a dot takes the extension: "new.*" on "a.log" gives
                     // "new.log".
                     format = format.Remove(posLastAsterisk, 1).Insert(posLastAsterisk, "{1}");
+                }
+                else if (posLastAsterisk == format.Length - 1)
+                {
+                    // A single '*' at the end takes the name and the extension: "out_*" on "a.log"
+                    // gives "out_a.log".
+                    format = format.Replace("*", "{0}.{1}");
                 }
                 else
                 {
