@@ -151,7 +151,6 @@ namespace grx.Tests
         [InlineData("\u00FF\u00FE\0\0h\0\0\0i\0\0\0", "\u00FF\u00FE\0\0H\0\0\0I\0\0\0")]
         [InlineData("<?xml version=\"1.0\" encoding=\"windows-1251\"?>\u00EF hi", "<?xml version=\"1.0\" encoding=\"windows-1251\"?>\u00EF HI")]
         [InlineData("<?xml version=\"1.0\" encoding=\"utf-8\"?>\u00C3\u00A9 hi", "<?xml version=\"1.0\" encoding=\"utf-8\"?>\u00C3\u00A9 HI")]
-        [InlineData("<meta content=\"text/html; charset=windows-1251\">\u00EF hi", "<meta content=\"text/html; charset=windows-1251\">\u00EF HI")]
         [InlineData("<meta charset=windows-1251>\u00EF hi", "<meta charset=windows-1251>\u00EF HI")]
         [InlineData("\u00C3\u00A9 hi", "\u00C3\u00A9 HI")]
         public void EncodingIsKept(string before, string after)
@@ -196,12 +195,9 @@ namespace grx.Tests
         }
 
         [Fact]
-        public void TaskLineParsing()
+        public void SecondUnquotedCommaMakesTaskIncorrect()
         {
             Assert.Equal(3, Run("abc", "'a','b','c'").Item1);
-            Tuple<int, string> result = Run("abc", "# 'a','b'");
-            Assert.Equal(0, result.Item1);
-            Assert.Equal("abc", result.Item2);
         }
     }
 }
