@@ -74,7 +74,7 @@ namespace grx
             if (string.IsNullOrEmpty(text))
                 return null;
 
-            Regex regex = new Regex(@"<?xml [^<]*?encoding=""([^""']+)");
+            Regex regex = new Regex(@"<?xml [^<]*?encoding=[""']([^""']+)");
 
             // Only the first 1000 characters are searched, since a declaration belongs at the top
             // of the document.
@@ -100,9 +100,9 @@ namespace grx
             if (string.IsNullOrEmpty(text))
                 return null;
 
-            // The charset value runs up to the next quote, space or '>', so a bare attribute ends
-            // with its value.
-            Regex regex = new Regex(@"<meta [^<]*?charset=([^""'\s>]+)");
+            // The charset value may be quoted and runs up to the next quote, space or '>', so a
+            // bare attribute ends with its value.
+            Regex regex = new Regex(@"<meta [^<]*?charset=[""']?([^""'\s>]+)");
             Match match = regex.Match(text.Substring(0, text.Length > 1000 ? 1000 : text.Length));
             try
             {

@@ -152,6 +152,7 @@ namespace grx.Tests
         [InlineData("<?xml version=\"1.0\" encoding=\"windows-1251\"?>\u00EF hi", "<?xml version=\"1.0\" encoding=\"windows-1251\"?>\u00EF HI")]
         [InlineData("<?xml version=\"1.0\" encoding=\"utf-8\"?>\u00C3\u00A9 hi", "<?xml version=\"1.0\" encoding=\"utf-8\"?>\u00C3\u00A9 HI")]
         [InlineData("<meta charset=windows-1251>\u00EF hi", "<meta charset=windows-1251>\u00EF HI")]
+        [InlineData("<meta charset=\"windows-1251\">\u00EF hi", "<meta charset=\"windows-1251\">\u00EF HI")]
         [InlineData("\u00C3\u00A9 hi", "\u00C3\u00A9 HI")]
         public void EncodingIsKept(string before, string after)
         {
