@@ -355,10 +355,11 @@ namespace grx
                 return;
             }
 
-            // Any earlier .bak is replaced, so only one backup is kept per output name.
+            // The backup is name.ext.bak, so files that differ only in extension keep their own;
+            // any earlier one is replaced, so only one backup is kept per output name.
             if (makeBak && File.Exists(outputFileName))
             {
-                string bakFileName = Path.ChangeExtension(outputFileName, ".bak");
+                string bakFileName = outputFileName + ".bak";
                 if (File.Exists(bakFileName))
                     File.Delete(bakFileName);
                 File.Move(outputFileName, bakFileName);

@@ -102,12 +102,17 @@ namespace grx.Tests
         public void InPlaceWithBakKeepsOneBackup()
         {
             Write("a.txt", "abc");
+            Write("a.log", "bcd");
             Assert.Equal(0, Run(null, "'b','B'", "a.txt", "-b").Item1);
             Assert.Equal("aBc", Read("a.txt"));
-            Assert.Equal("abc", Read("a.bak"));
+            Assert.Equal("abc", Read("a.txt.bak"));
             Assert.Equal(0, Run(null, "'c','C'", "a.txt", "--bak").Item1);
             Assert.Equal("aBC", Read("a.txt"));
-            Assert.Equal("aBc", Read("a.bak"));
+            Assert.Equal("aBc", Read("a.txt.bak"));
+            // A file with the same name and another extension keeps its own backup.
+            Assert.Equal(0, Run(null, "'c','C'", "a.log", "-b").Item1);
+            Assert.Equal("bcd", Read("a.log.bak"));
+            Assert.Equal("aBc", Read("a.txt.bak"));
         }
 
         [Fact]
