@@ -305,11 +305,15 @@ namespace grx
             }
 
             SortedList<string, string> files = GetFiles(input, output, options.Recusively, options.DisabledExtensions);
-            string currentDirectory = Directory.GetCurrentDirectory();
+            string currentDirectory = Directory.GetCurrentDirectory().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (KVP kvp in files)
             {
                 if (options.EchoOutputFileName && !string.IsNullOrEmpty(kvp.Value))
-                    Console.WriteLine(Path.GetFullPath(kvp.Value).Substring(currentDirectory.Length + 1));
+                {
+                    // A path outside the current folder is printed in full.
+                    string outputPath = Path.GetFullPath(kvp.Value);
+                    Console.WriteLine(outputPath.StartsWith(currentDirectory, StringComparison.Ordinal) ? outputPath.Substring(currentDirectory.Length) : outputPath);
+                }
                 Replace(task, kvp.Key, kvp.Value, options.Bak);
             }
         }

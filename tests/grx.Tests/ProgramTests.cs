@@ -148,6 +148,18 @@ namespace grx.Tests
             Tuple<int, string> result = Run(null, "'x','y'", "sub", "*.out", "-e");
             Assert.Equal(0, result.Item1);
             Assert.Equal(Path.Combine("sub", "a.out") + Environment.NewLine, result.Item2);
+            // A file written outside the working folder is printed in full.
+            string outside = dir + ".out";
+            try
+            {
+                result = Run(null, "'x','y'", "sub/a.txt", "../" + Path.GetFileName(outside), "-e");
+                Assert.Equal(0, result.Item1);
+                Assert.Equal(outside + Environment.NewLine, result.Item2);
+            }
+            finally
+            {
+                File.Delete(outside);
+            }
         }
 
         [Theory]
