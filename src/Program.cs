@@ -136,7 +136,7 @@ namespace grx
 
             // A pattern with no folder part is placed in the input file's folder.
             if (string.IsNullOrEmpty(Path.GetDirectoryName(format)))
-                format = Path.GetDirectoryName(fileName) + @"\" + format;
+                format = Path.GetDirectoryName(fileName).Replace("{", "{{").Replace("}", "}}") + @"\" + format;
 
             int pos = format.IndexOf('*');
             if (pos >= 0)
