@@ -386,8 +386,8 @@ namespace grx
 
         private static void PressAnyKeyToQuit()
         {
-            // The pause is skipped only when both input and output are redirected.
-            if (!Console.IsOutputRedirected || !Console.IsInputRedirected)
+            // The pause is skipped when input is redirected, since no key can be read from it.
+            if (!Console.IsInputRedirected)
             {
                 Console.WriteLine();
                 Console.WriteLine(Properties.Resources.PressAnyKeyToQuit);
