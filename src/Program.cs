@@ -20,7 +20,7 @@ namespace grx
             /// <summary>
             /// Set by -s, which walks subfolders when the input is a folder or a wildcard.
             /// </summary>
-            public bool Recusively = false;
+            public bool Recursively = false;
             public bool Bak = false;
             public bool EchoOutputFileName = false;
             public bool HelpRequested = false;
@@ -49,7 +49,7 @@ namespace grx
                         Bak = true;
                         return true;
                     case "S":
-                        Recusively = true;
+                        Recursively = true;
                         return true;
                     case "E":
                     case "ECHOOUTPUTFILENAME":
@@ -304,7 +304,7 @@ namespace grx
                 return;
             }
 
-            SortedList<string, string> files = GetFiles(input, output, options.Recusively, options.DisabledExtensions);
+            SortedList<string, string> files = GetFiles(input, output, options.Recursively, options.DisabledExtensions);
             string currentDirectory = Directory.GetCurrentDirectory().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (KVP kvp in files)
             {
