@@ -230,7 +230,7 @@ namespace grx
                     continue;
                 }
 
-                if (c == ',' && quote == 0)
+                if (c == ',' && quote == '\0')
                 {
                     if (pattern != null)
                         return false;
@@ -346,16 +346,15 @@ namespace grx
                 }
             }
 
-            string s = text;
             // Rules run in task order, each on the result of the one before.
             foreach (TaskItem item in task)
             {
-                s = Regex.Replace(s, item.Item1, item.Item2);
+                text = Regex.Replace(text, item.Item1, item.Item2);
             }
 
             if (string.IsNullOrEmpty(outputFileName))
             {
-                Console.Write(s);
+                Console.Write(text);
                 return;
             }
 
@@ -369,9 +368,9 @@ namespace grx
                 File.Move(outputFileName, bakFileName);
             }
             if (encoding == null)
-                File.WriteAllText(outputFileName, s, new UTF8Encoding(false));
+                File.WriteAllText(outputFileName, text, new UTF8Encoding(false));
             else
-                File.WriteAllText(outputFileName, s, encoding);
+                File.WriteAllText(outputFileName, text, encoding);
         }
 
         private static void ShowHelp()
@@ -414,9 +413,7 @@ namespace grx
                     string s = args[i];
                     if (s.Length > 0 && (s[0] == '-' || s[0] == '/'))
                     {
-                        if (options.AddOption(s))
-                            continue;
-                        else
+                        if (!options.AddOption(s))
                             unknownOptions.Add(s);
                         continue;
                     }
